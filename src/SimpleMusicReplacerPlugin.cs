@@ -109,6 +109,7 @@ namespace SimpleMusicReplacer
 
                     foreach (string file in files)
                     {
+                        _pendingLoads++;
                         StartCoroutine(LoadClip(file, playlist));
                     }
                 }
@@ -146,6 +147,9 @@ namespace SimpleMusicReplacer
                     Logger.LogWarning("Failed to load " + path + ": " + request.error);
                 }
             }
+
+            // Counted off whether it loaded or failed, so a failed load does not hold Update back.
+            _pendingLoads--;
         }
 
         private void Update()
