@@ -19,7 +19,6 @@ namespace UnityEngine.Networking
     {
         public enum Result
         {
-            InProgress,
             Success,
             ConnectionError,
             DataProcessingError
