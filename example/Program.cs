@@ -8,7 +8,8 @@ using BepInEx;
 using SimpleMusicReplacer;
 using UnityEngine;
 
-Paths.ConfigPath = Path.Combine(args[0], "BepInEx", "config");
+// The loader gives a full path, as the plug-in turns its files into URIs.
+Paths.ConfigPath = Path.Combine(Path.GetFullPath(args[0]), "BepInEx", "config");
 GameObject loader = new GameObject();
 loader.AddComponent<SimpleMusicReplacerPlugin>();
 

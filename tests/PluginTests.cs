@@ -168,7 +168,8 @@ public class PluginTests : IDisposable
 
         File.WriteAllText(_configFile, "[General]\nShuffle = true\n");
         Start();
-        // A fixed seed whose reshuffle changes the order.
+        // A fixed seed whose reshuffle changes the order and does not put the last clip first: the
+        // plug-in cannot tell the same clip starting again, and such a playlist stays on that clip.
         UnityEngine.Random.InitState(2);
         string[] played = Enumerable.Range(0, 6).Select(start => Play("smr_ocean")).ToArray();
         Assert.Equal(new[] { "a", "b", "c" }, played.Take(3));
