@@ -27,15 +27,15 @@ namespace UnityEngine.Networking
         private readonly string _uri;
         private readonly AudioType _audioType;
 
+        public DownloadHandlerAudioClip downloadHandler = new DownloadHandlerAudioClip();
+        public Result result;
+        public string error;
+
         public UnityWebRequest(string uri, AudioType audioType)
         {
             _uri = uri;
             _audioType = audioType;
         }
-
-        public DownloadHandlerAudioClip downloadHandler = new DownloadHandlerAudioClip();
-        public Result result;
-        public string error;
 
         // The file is read at once; the caller's coroutine resumes on the next frame.
         public object SendWebRequest()
