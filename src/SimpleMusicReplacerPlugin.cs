@@ -297,6 +297,12 @@ namespace SimpleMusicReplacer
                 if (playlist.Index == 0 && _shuffle.Value)
                 {
                     Shuffle(playlist.Clips);
+                    // The clip now playing must not come first again: its next start would not be
+                    // seen as a start, and the playlist would stay on it.
+                    if (playlist.Clips[0] == musicSource.clip)
+                    {
+                        playlist.Clips.Reverse();
+                    }
                 }
 
                 playlist.Music.m_clips = new[] { playlist.Clips[playlist.Index] };

@@ -168,9 +168,9 @@ public class PluginTests : IDisposable
 
         File.WriteAllText(_configFile, "[General]\nShuffle = true\n");
         Start();
-        // A fixed seed whose reshuffle changes the order and does not put the last clip first: the
-        // plug-in cannot tell the same clip starting again, and such a playlist stays on that clip.
-        UnityEngine.Random.InitState(2);
+        // A fixed seed whose reshuffle puts the clip now playing first, so the next pass must still
+        // play every clip once rather than stay on that one.
+        UnityEngine.Random.InitState(0);
         string[] played = Enumerable.Range(0, 6).Select(start => Play("smr_ocean")).ToArray();
         Assert.Equal(new[] { "a", "b", "c" }, played.Take(3));
         Assert.NotEqual(played.Take(3), played.Skip(3));
