@@ -140,7 +140,7 @@ namespace SimpleMusicReplacer
                     clip.name = Path.GetFileNameWithoutExtension(path);
                     playlist.Clips.Add(clip);
                     // Alphabetical order unless Shuffle is enabled (see LoadAllMusic).
-                    playlist.Clips.Sort(delegate (AudioClip a, AudioClip b) { return string.Compare(a.name, b.name, StringComparison.OrdinalIgnoreCase); });
+                    playlist.Clips.Sort((a, b) => string.Compare(a.name, b.name, StringComparison.OrdinalIgnoreCase));
                 }
                 else
                 {
