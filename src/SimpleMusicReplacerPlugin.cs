@@ -348,7 +348,7 @@ namespace SimpleMusicReplacer
 
         private static Heightmap.Biome ParseBiome(string name)
         {
-            foreach (Heightmap.Biome biome in (Heightmap.Biome[])Enum.GetValues(typeof(Heightmap.Biome)))
+            foreach (Heightmap.Biome biome in Enum.GetValues(typeof(Heightmap.Biome)))
             {
                 // `Biome.All` is a bitmask combining every other biome, so it's not usable.
                 if (biome != Heightmap.Biome.None && biome != Heightmap.Biome.All && string.Equals(biome.ToString(), name, StringComparison.OrdinalIgnoreCase))
